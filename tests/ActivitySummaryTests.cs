@@ -18,7 +18,7 @@ public class CrmStandIn : IDisposable
     {
         string data = Path.GetTempFileName();
         File.WriteAllText(data, ActivitySummaryTests.Data);
-        crm = Process.Start(new ProcessStartInfo("mono", AppDomain.CurrentDomain.BaseDirectory + "Crm.exe " + Server + " " + data) { UseShellExecute = false, RedirectStandardOutput = true });
+        crm = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Crm.exe") + " " + Server + " " + data) { UseShellExecute = false, RedirectStandardOutput = true });
         crm.StandardOutput.ReadLine();
     }
 
@@ -54,8 +54,7 @@ public class ActivitySummaryTests : IClassFixture<CrmStandIn>
         + "<actualend date='2026-11-05T10:15:00Z'/><to><party type='account' id='" + Account + "'>Contoso</party></to></phonecall>"
         + "<task id='e0000000-0000-0000-0000-000000000006'><subject>Quote</subject><statecode option='0'/>" + Owner + Regarding("opportunity", Opportunity, "Renewal") + "<scheduledend date='2026-12-20T12:00:00Z'/></task>"
         + "<task id='e0000000-0000-0000-0000-000000000007'><subject>No owner</subject><statecode option='0'/>" + Regarding("account", BrokenAccount, "Broken") + "</task>"
-        + string.Concat(Enumerable.Range(1, 101).Select(i => "<task id='" + new Guid(i, 0, 0, new byte[8]) + "'><subject>Task " + i + "</subject><statecode option='0'/>" + Owner + Regarding("opportunity", BigOpportunity, "Big")
-            + "<createdon date='2026-01-01T00:00:00Z'/><modifiedon date='" + new DateTime(2026, 1, 1).AddMinutes(i).ToString("s") + "Z'/></task>"))
+        + string.Concat(Enumerable.Range(1, 101).Select(i => "<task id='" + new Guid(i, 0, 0, new byte[8]) + "'><subject>Task " + i + "</subject><statecode option='0'/>" + Owner + Regarding("opportunity", BigOpportunity, "Big") + "<modifiedon date='" + new DateTime(2026, 1, 1).AddMinutes(i).ToString("s") + "Z'/></task>"))
         + "</crm>";
 
     readonly string server;
@@ -76,6 +75,11 @@ public class ActivitySummaryTests : IClassFixture<CrmStandIn>
         return port;
     }
 
+    static string Params(string id, string typename, int type)
+    {
+        return "id={" + id + "},typename=" + typename + ",type=" + type;
+    }
+
     string Start(string initParams)
     {
         Plugin.Start("OBDEZA.CRM.Summary", server + "/WebResources/new_/summary.html", initParams);
@@ -93,9 +97,14 @@ public class ActivitySummaryTests : IClassFixture<CrmStandIn>
         return Regex.Matches(screen, "^ {12}TextBlock TextBlockSubject \"(.*)\"", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
     }
 
+    static string Row(string screen, int row)
+    {
+        return Regex.Split(screen, @"\[row \d+\] ")[row + 1];
+    }
+
     static string Preview(string screen, string name)
     {
-        return Regex.Match(screen, "^ {10}TextBlock " + name + " \"([^\"]*)\"", RegexOptions.Multiline).Groups[1].Value;
+        return Regex.Match(screen, "TextBlock " + name + " \"([^\"]*)\"", RegexOptions.RightToLeft).Groups[1].Value;
     }
 
     [Fact]
@@ -115,5 +124,112 @@ public class ActivitySummaryTests : IClassFixture<CrmStandIn>
         Plugin.Start("OBDEZA.CRM.Summary", unreachable + "/WebResources/new_/summary.html", "id={" + Account + "},typename=account,type=1");
 
         Assert.Contains("MessageBox.Show: Activity Summary extension cannot connect to crm server. Make sure you connect to CRM with following url: " + unreachable + "\n", output.ToString().Replace("\r", ""));
+    }
+
+    [Fact]
+    public void TypeButtonsShowActivityTypesByCode()
+    {
+        string[] sources = Regex.Matches(Start(Params(Account, "account", 1)), "^ {10}Image  source=(\\S+)", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+
+        Assert.Equal(new[] { "4201", "4202", "4204", "4207", "4210", "4212", "4214" }.Select(code => "/OBDEZA.CRM.Summary;component/imgs/ico_16_" + code + ".png")
+            .Concat(new[] { server + "/WebResources/new_/visit.png", "/OBDEZA.CRM.Summary;component/imgs/ico_16_CustomActivity.png" }), sources);
+    }
+
+    [Fact]
+    public void AccountActivitiesComeThroughRollupNewestFirst()
+    {
+        Assert.Equal(new[] { "Meeting", "Visit", "Offer", "Call", "Contract" }, Subjects(Start(Params(Account, "account", 1))));
+    }
+
+    [Fact]
+    public void OpportunityActivitiesAreThoseRegardingIt()
+    {
+        Assert.Equal(new[] { "Quote" }, Subjects(Start(Params(Opportunity, "opportunity", 3))));
+
+        Act("click button 2");
+        Assert.Contains("/main.aspx?etc=4202&extraqs=%3fcontactInfo%3d%26etc%3d4202%26pId%3d%257b" + Opportunity + "%257d%26pType%3d3%26pagemode%3diframe&pagetype=entityrecord _blank", output.ToString());
+    }
+
+    [Fact]
+    public void RowsShowIconDateOwnerStatusPartiesAndAttachments()
+    {
+        string screen = Start(Params(Account, "account", 1));
+        DateTime offerSent = new DateTime(2026, 11, 20, 9, 30, 0, DateTimeKind.Utc).ToLocalTime();
+
+        Assert.Contains("ico_16_4202.png", Row(screen, 2));
+        Assert.Contains("TextBlockDate \"" + offerSent.ToShortDateString() + " " + offerSent.ToShortTimeString() + "\"", Row(screen, 2));
+        Assert.Contains("TextBlockOwner \"Petr, Jana, office@contoso.example, Contoso\"", Row(screen, 2));
+        Assert.Contains("ImageStatus source=/OBDEZA.CRM.Summary;component/imgs/icon_done.png", Row(screen, 2));
+        Assert.DoesNotContain("collapsed", Row(screen, 2));
+        Assert.Contains("TextBlockOwner \"Petr, Jana, cfo@contoso.example, Contoso\"", Row(screen, 0));
+        Assert.Contains("ImageStatus\n", Row(screen, 0).Replace("\r", ""));
+        Assert.Contains(server + "/WebResources/new_/visit.png", Row(screen, 1));
+        Assert.DoesNotContain("collapsed", Row(screen, 1));
+        Assert.Contains("ImageAttachment source=/OBDEZA.CRM.Summary;component/imgs/icon_attachment.png collapsed", Row(screen, 3));
+        Assert.Contains("icon_canceled.png", Row(screen, 4));
+        Assert.Contains("TextBlockOwner \"Petr, Contoso\"", Row(screen, 4));
+    }
+
+    [Fact]
+    public void SelectedRowIsPreviewedWithEmailHtmlStripped()
+    {
+        Start(Params(Account, "account", 1));
+        string screen = Act("select row 2");
+
+        Assert.Equal("Offer", Preview(screen, "TextBlockSubject"));
+        Assert.Equal("Petr", Preview(screen, "TextBlockFrom"));
+        Assert.Equal("Jana, office@contoso.example, Contoso", Preview(screen, "TextBlockTo"));
+        Assert.Equal("Dear Jana,\r\noffer & prices", Preview(screen, "TextBlockDescription"));
+    }
+
+    [Fact]
+    public void LoadMoreAppendsTheNextPage()
+    {
+        string screen = Start(Params(BigOpportunity, "opportunity", 3));
+        Assert.Equal(100, Subjects(screen).Length);
+        Assert.Contains("[row 100] [button 10] HyperlinkButton  \"Load more...\"", screen);
+
+        screen = Act("click button 10");
+        Assert.Equal(101, Subjects(screen).Distinct().Count());
+        Assert.Equal("Task 1", Subjects(screen).Last());
+        Assert.DoesNotContain("Load more...", screen);
+    }
+
+    [Fact]
+    public void RefreshClearsPreviewAndLoadsFirstPageAgain()
+    {
+        Start(Params(Account, "account", 1));
+        Act("select row 2");
+        string screen = Act("click button 0");
+
+        Assert.Equal("", Preview(screen, "TextBlockSubject"));
+        Assert.Equal(new[] { "Meeting", "Visit", "Offer", "Call", "Contract" }, Subjects(screen));
+    }
+
+    [Fact]
+    public void TypeButtonOpensNewActivityWithTheRecordAsParty()
+    {
+        Start(Params(Account, "account", 1));
+        Act("click button 2");
+
+        Assert.Contains("HtmlPage.Window.Navigate: " + server + "/main.aspx?etc=4202&extraqs=%3fcontactInfo%3d%26etc%3d4202%26pId%3d%257b" + Account + "%257d%26pType%3d1%26pagemode%3diframe%26partyid%3d%257b" + Account + "%257d%26partytype%3d1&pagetype=entityrecord _blank", output.ToString());
+    }
+
+    [Fact]
+    public void DoubleClickOpensTheActivity()
+    {
+        Start(Params(Account, "account", 1));
+        Act("double click row 2");
+
+        Assert.Contains("HtmlPage.Window.Navigate: " + server + "/main.aspx?etn=email&pagetype=entityrecord&id=e0000000-0000-0000-0000-000000000001 _blank", output.ToString());
+    }
+
+    [Fact]
+    public void UnhandledExceptionReachesMessageBoxAndPage()
+    {
+        Start(Params(BrokenAccount, "account", 1));
+
+        Assert.Contains("MessageBox.Show: Exception: Object reference not set", output.ToString());
+        Assert.Contains("HtmlPage.Window.Eval: throw new Error(\"Unhandled Error in Silverlight Application Object reference not set", output.ToString());
     }
 }
