@@ -29,6 +29,7 @@ namespace System.Windows
                 Act(action);
                 Console.Write(Screen());
             }
+            application.OnExit();
         }
 
         public static void Start(string assemblyName, string pageAddress, string initParams)

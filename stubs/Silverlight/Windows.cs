@@ -100,6 +100,11 @@ namespace System.Windows
             Startup(this, new StartupEventArgs { InitParams = initParams });
         }
 
+        internal void OnExit()
+        {
+            Exit(this, EventArgs.Empty);
+        }
+
         internal bool OnUnhandledException(Exception exception)
         {
             ApplicationUnhandledExceptionEventArgs args = new ApplicationUnhandledExceptionEventArgs { ExceptionObject = exception };
