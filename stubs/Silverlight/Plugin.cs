@@ -15,7 +15,7 @@ namespace System.Windows
     public static class Plugin
     {
         // How long the dispatcher must have had nothing to do before it counts as idle.
-        public static int QuietMilliseconds = 300;
+        const int QuietMilliseconds = 300;
 
         static Application application;
 
