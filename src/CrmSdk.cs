@@ -20,6 +20,11 @@ namespace OBDEZA.CRM.Summary.CrmSdk
     {
     }
 
+    [CollectionDataContract(Name = "AttributeCollection", Namespace = Namespaces.Contracts, ItemName = "KeyValuePairOfstringanyType", KeyName = "key", ValueName = "value")]
+    public class AttributeCollection : Dictionary<string, object>
+    {
+    }
+
     [DataContract(Namespace = Namespaces.Contracts)]
     public class OrganizationRequest
     {
@@ -53,7 +58,7 @@ namespace OBDEZA.CRM.Summary.CrmSdk
     public class Entity
     {
         [DataMember]
-        public ParameterCollection Attributes { get; set; }
+        public AttributeCollection Attributes { get; set; }
 
         [DataMember]
         public Guid Id { get; set; }
@@ -63,7 +68,7 @@ namespace OBDEZA.CRM.Summary.CrmSdk
 
         public Entity()
         {
-            Attributes = new ParameterCollection();
+            Attributes = new AttributeCollection();
         }
 
         public T GetAttributeValue<T>(string attributeLogicalName)
