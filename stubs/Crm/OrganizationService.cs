@@ -130,8 +130,8 @@ namespace Crm
                     bool related = (RollupType)request["RollupType"] == RollupType.Related;
                     response["EntityCollection"] = Query((QueryExpression)request["Query"], record =>
                         Same(record.GetAttributeValue<object>("regardingobjectid"), target.Id) ||
-                        related && partyLists.Any(list => record.GetAttributeValue<EntityCollection>(list) != null &&
-                            record.GetAttributeValue<EntityCollection>(list).Entities.Any(party => Same(party.GetAttributeValue<object>("partyid"), target.Id))));
+                        related && partyLists.Any(list => (record.GetAttributeValue<EntityCollection>(list) ?? new EntityCollection()).Entities
+                            .Any(party => Same(party.GetAttributeValue<object>("partyid"), target.Id))));
                     break;
                 case "Retrieve":
                     EntityReference reference = (EntityReference)request["Target"];

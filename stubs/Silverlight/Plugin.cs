@@ -44,8 +44,8 @@ namespace System.Windows
 
         public static void Act(string action)
         {
-            ListBox list = Elements(application.RootVisual, 0).Select(e => e.Item1).OfType<ListBox>().First();
-            List<HyperlinkButton> buttons = Elements(application.RootVisual, 0).Select(e => e.Item1).OfType<HyperlinkButton>().ToList();
+            ListBox list = Shown().OfType<ListBox>().First();
+            List<HyperlinkButton> buttons = Shown().OfType<HyperlinkButton>().ToList();
             string[] words = action.Trim().Split(' ');
             string verb = string.Join(" ", words.Take(words.Length - 1));
             int n;
@@ -75,14 +75,15 @@ namespace System.Windows
         public static string Screen()
         {
             StringBuilder screen = new StringBuilder();
-            ListBox list = Elements(application.RootVisual, 0).Select(e => e.Item1).OfType<ListBox>().FirstOrDefault();
+            ListBox list = Shown().OfType<ListBox>().FirstOrDefault();
             int button = 0;
             foreach (Tuple<object, int> element in Elements(application.RootVisual, 0))
             {
                 object e = element.Item1;
+                int row = list != null ? list.Items.IndexOf(e) : -1;
                 screen.Append(new string(' ', 2 * element.Item2));
-                if (list != null && list.Items.Contains(e))
-                    screen.Append("[row " + list.Items.IndexOf(e) + "] ");
+                if (row != -1)
+                    screen.Append("[row " + row + "] ");
                 if (e is HyperlinkButton)
                     screen.Append("[button " + button++ + "] ");
                 screen.Append(e.GetType().Name + " " + ((FrameworkElement)e).Name);
@@ -98,11 +99,16 @@ namespace System.Windows
                     screen.Append(" disabled");
                 if (e is UIElement && ((UIElement)e).Visibility == Visibility.Collapsed)
                     screen.Append(" collapsed");
-                if (list != null && list.Items.Contains(e) && list.SelectedItem == e)
+                if (row != -1 && list.SelectedItem == e)
                     screen.Append(" selected");
                 screen.AppendLine();
             }
             return screen.ToString();
+        }
+
+        static IEnumerable<object> Shown()
+        {
+            return Elements(application.RootVisual, 0).Select(e => e.Item1);
         }
 
         static IEnumerable<Tuple<object, int>> Elements(object element, int depth)
@@ -123,8 +129,7 @@ namespace System.Windows
         // An image from the application's assembly shows "(missing)" when the assembly doesn't hold it.
         static string Source(Uri uri)
         {
-            string[] parts = uri.OriginalString.Split(new[] { ";component/" }, StringSplitOptions.None);
-            bool found = parts.Length < 2 || Assembly.Load(parts[0].TrimStart('/')).GetManifestResourceInfo(parts[1]) != null;
+            bool found = !uri.OriginalString.Contains(";component/") || XamlLoader.Resource(uri) != null;
             return uri.OriginalString + (found ? "" : " (missing)");
         }
     }

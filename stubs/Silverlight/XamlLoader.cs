@@ -2,6 +2,7 @@
 // in its assembly, creates the elements, sets the attributes the stand-in's elements have, registers x:Name, wires
 // the named events to the page's handlers and fills Application.Resources. Layout attributes are skipped.
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Controls;
@@ -17,9 +18,14 @@ namespace System.Windows
 
         public static void Load(object component, Uri resourceLocator)
         {
-            Assembly assembly = component.GetType().Assembly;
-            string[] parts = resourceLocator.OriginalString.Split(new[] { ";component/" }, StringSplitOptions.None);
-            Fill(component, XElement.Load(assembly.GetManifestResourceStream(parts[1])), component);
+            Fill(component, XElement.Load(Resource(resourceLocator)), component);
+        }
+
+        // The embedded resource that a component URI (/Assembly;component/path) names, or null.
+        internal static Stream Resource(Uri uri)
+        {
+            string[] parts = uri.OriginalString.Split(new[] { ";component/" }, StringSplitOptions.None);
+            return Assembly.Load(parts[0].TrimStart('/')).GetManifestResourceStream(parts[1]);
         }
 
         static void Fill(object element, XElement xaml, object page)
