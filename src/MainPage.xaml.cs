@@ -45,7 +45,14 @@ namespace OBDEZA.CRM.Summary
             page++;
             listBoxActivities.Items.Remove(hyperlinkLoadMore);
 
-            ActivityRollupReqest();
+            if (initParams["typename"].ToLower() == "account" || initParams["typename"].ToLower() == "contact")
+            {
+                ActivityRollupReqest();
+            }
+            else
+            {
+                ActivityQueryRequest();
+            }
             
         }
 

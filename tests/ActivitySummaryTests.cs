@@ -32,7 +32,7 @@ public class CrmStandIn : IDisposable
 public class ActivitySummaryTests : IClassFixture<CrmStandIn>
 {
     const string Account = "a0000000-0000-0000-0000-000000000001", Opportunity = "b0000000-0000-0000-0000-000000000001";
-    const string BrokenAccount = "a0000000-0000-0000-0000-000000000002", BigOpportunity = "b0000000-0000-0000-0000-000000000002";
+    const string BrokenAccount = "a0000000-0000-0000-0000-000000000002", BigLead = "b0000000-0000-0000-0000-000000000002";
     const string Owner = "<ownerid type='systemuser' id='d0000000-0000-0000-0000-000000000001'>Petr</ownerid>";
     const string Contact = "<party type='contact' id='c0000000-0000-0000-0000-000000000001'>Jana</party>";
     static string Regarding(string type, string id, string name) { return "<regardingobjectid type='" + type + "' id='" + id + "'>" + name + "</regardingobjectid>"; }
@@ -54,7 +54,7 @@ public class ActivitySummaryTests : IClassFixture<CrmStandIn>
         + "<actualend date='2026-11-05T10:15:00Z'/><to><party type='account' id='" + Account + "'>Contoso</party></to></phonecall>"
         + "<task id='e0000000-0000-0000-0000-000000000006'><subject>Quote</subject><statecode option='0'/>" + Owner + Regarding("opportunity", Opportunity, "Renewal") + "<scheduledend date='2026-12-20T12:00:00Z'/></task>"
         + "<task id='e0000000-0000-0000-0000-000000000007'><subject>No owner</subject><statecode option='0'/>" + Regarding("account", BrokenAccount, "Broken") + "</task>"
-        + string.Concat(Enumerable.Range(1, 101).Select(i => "<task id='" + new Guid(i, 0, 0, new byte[8]) + "'><subject>Task " + i + "</subject><statecode option='0'/>" + Owner + Regarding("opportunity", BigOpportunity, "Big") + "<modifiedon date='" + new DateTime(2026, 1, 1).AddMinutes(i).ToString("s") + "Z'/></task>"))
+        + string.Concat(Enumerable.Range(1, 101).Select(i => "<task id='" + new Guid(i, 0, 0, new byte[8]) + "'><subject>Task " + i + "</subject><statecode option='0'/>" + Owner + Regarding("lead", BigLead, "Big") + "<modifiedon date='" + new DateTime(2026, 1, 1).AddMinutes(i).ToString("s") + "Z'/></task>"))
         + "</crm>";
 
     readonly string server;
@@ -185,7 +185,7 @@ public class ActivitySummaryTests : IClassFixture<CrmStandIn>
     [Fact]
     public void LoadMoreAppendsTheNextPage()
     {
-        string screen = Start(Params(BigOpportunity, "opportunity", 3));
+        string screen = Start(Params(BigLead, "lead", 4));
         Assert.Equal(100, Subjects(screen).Length);
         Assert.Contains("[row 100] [button 10] HyperlinkButton  \"Load more...\"", screen);
 

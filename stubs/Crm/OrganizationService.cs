@@ -127,6 +127,8 @@ namespace Crm
                     break;
                 case "Rollup":
                     EntityReference target = (EntityReference)request["Target"];
+                    if (!new[] { "account", "contact", "opportunity" }.Contains(target.LogicalName))
+                        throw new FaultException("Rollup is not supported for " + target.LogicalName + ".");
                     bool related = (RollupType)request["RollupType"] == RollupType.Related;
                     response["EntityCollection"] = Query((QueryExpression)request["Query"], record =>
                         Same(record.GetAttributeValue<object>("regardingobjectid"), target.Id) ||
