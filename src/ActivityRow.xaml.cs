@@ -16,7 +16,7 @@ namespace OBDEZA.CRM.Summary
 
         private Entity activity;
         private EntityMetadata activityMetadata;
-        private Entity activity_actitityParty = null;
+        private Entity activityParties = null;
 
         public ActivityRow()
         {
@@ -58,7 +58,7 @@ namespace OBDEZA.CRM.Summary
             {
                 try
                 {
-                    var activityParty = activity_actitityParty.GetAttributeValue<EntityCollection>("from").Entities.First();
+                    var activityParty = activityParties.GetAttributeValue<EntityCollection>("from").Entities.First();
                     if (activityParty.Attributes.ContainsKey("partyid"))
                     {
                         return activityParty.GetAttributeValue<EntityReference>("partyid").Name;
@@ -85,11 +85,11 @@ namespace OBDEZA.CRM.Summary
 
                 try
                 {
-                    var to_activityPartyList = activity_actitityParty.GetAttributeValue<EntityCollection>("to");
-                    foreach (var activityPartyFrom in to_activityPartyList.Entities)
+                    var to_activityPartyList = activityParties.GetAttributeValue<EntityCollection>("to");
+                    foreach (var activityParty in to_activityPartyList.Entities)
                     {
 
-                        to = GetActivityPartyString( to,  activityPartyFrom);
+                        to = GetActivityPartyString( to,  activityParty);
 
                     }
                 }
@@ -99,17 +99,17 @@ namespace OBDEZA.CRM.Summary
             
                 try
                 {
-                    var requiredattendees = activity_actitityParty.GetAttributeValue<EntityCollection>("requiredattendees");
-                    foreach (var activityPartyFrom in requiredattendees.Entities)
+                    var requiredattendees = activityParties.GetAttributeValue<EntityCollection>("requiredattendees");
+                    foreach (var activityParty in requiredattendees.Entities)
                     {
-                        to = GetActivityPartyString( to, activityPartyFrom);
+                        to = GetActivityPartyString( to, activityParty);
                        
                     }
 
-                     var optionalattendees = activity_actitityParty.GetAttributeValue<EntityCollection>("optionalattendees");
-                     foreach (var activityPartyFrom in optionalattendees.Entities)
+                     var optionalattendees = activityParties.GetAttributeValue<EntityCollection>("optionalattendees");
+                     foreach (var activityParty in optionalattendees.Entities)
                      {
-                         to = GetActivityPartyString(to, activityPartyFrom);
+                         to = GetActivityPartyString(to, activityParty);
 
                      }
                 }
@@ -136,19 +136,19 @@ namespace OBDEZA.CRM.Summary
 
         }
 
-        private static string GetActivityPartyString(string to, Entity activityPartyFrom)
+        private static string GetActivityPartyString(string to, Entity activityParty)
         {
-            if (activityPartyFrom.Attributes.ContainsKey("partyid"))
+            if (activityParty.Attributes.ContainsKey("partyid"))
             {
-                if (to.IndexOf(activityPartyFrom.GetAttributeValue<EntityReference>("partyid").Name + ", ") == -1)
+                if (to.IndexOf(activityParty.GetAttributeValue<EntityReference>("partyid").Name + ", ") == -1)
                 {
-                    to += activityPartyFrom.GetAttributeValue<EntityReference>("partyid").Name;
+                    to += activityParty.GetAttributeValue<EntityReference>("partyid").Name;
                     to += ", ";
                 }
             }
             else
             {
-                to += activityPartyFrom.GetAttributeValue<string>("addressused");
+                to += activityParty.GetAttributeValue<string>("addressused");
                 to += ", ";
             }
             return to;
@@ -175,12 +175,12 @@ namespace OBDEZA.CRM.Summary
         private string StripHTML(string str)
         {
 
-            string pattern = @"(?m)<body[^>]*>(\w|\W)*?</body[^>]*>";
-            string pattern2 = @"<[^>]*>";
+            string bodyPattern = @"(?m)<body[^>]*>(\w|\W)*?</body[^>]*>";
+            string tagPattern = @"<[^>]*>";
 
             string realText = string.Empty;
             
-            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(str, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(str, bodyPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             realText = m.Groups[0].Value;
 
             var stripedHtml = string.Empty;
@@ -189,11 +189,11 @@ namespace OBDEZA.CRM.Summary
 
             if (realText != string.Empty)
             {
-                stripedHtml = System.Text.RegularExpressions.Regex.Replace(realText, pattern2, string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                stripedHtml = System.Text.RegularExpressions.Regex.Replace(realText, tagPattern, string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             }
             else
             {
-                stripedHtml = System.Text.RegularExpressions.Regex.Replace(str, pattern2, string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                stripedHtml = System.Text.RegularExpressions.Regex.Replace(str, tagPattern, string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             }
 
             stripedHtml = stripedHtml.Replace("\r\n\r\n\r\n\r\n", "\r\n\r\n").Replace("\r\n\r\n\r\n", "\r\n\r\n");
@@ -250,7 +250,7 @@ namespace OBDEZA.CRM.Summary
                 return;
             }
 
-            IOrganizationService _service = SilverlightUtility.GetSoapService();
+            IOrganizationService service = SilverlightUtility.GetSoapService();
 
             OrganizationRequest request = new OrganizationRequest { RequestName = "Retrieve" };
 
@@ -272,7 +272,7 @@ namespace OBDEZA.CRM.Summary
                 Id = activity.GetAttributeValue<Guid>("activityid")
             };
 
-            _service.BeginExecute(request, Retrive_Callback, _service);
+            service.BeginExecute(request, Retrive_Callback, service);
         }
 
 
@@ -284,7 +284,7 @@ namespace OBDEZA.CRM.Summary
             IOrganizationService service = (IOrganizationService)result.AsyncState;
             OrganizationResponse response = service.EndExecute(result);
 
-            activity_actitityParty = (Entity)response["Entity"];
+            activityParties = (Entity)response["Entity"];
             this.TextBlockOwner.Dispatcher.BeginInvoke(() =>
             {
                 TextBlockOwner.Text = From + ", " + To;
@@ -324,7 +324,7 @@ namespace OBDEZA.CRM.Summary
 
         private void AnnotationRetrieveReqest()
         {
-            IOrganizationService _service = SilverlightUtility.GetSoapService();
+            IOrganizationService service = SilverlightUtility.GetSoapService();
 
             OrganizationRequest request = new OrganizationRequest { RequestName = "RetrieveMultiple" };
 
@@ -361,12 +361,12 @@ namespace OBDEZA.CRM.Summary
 
             request["Query"] = attachmentQuery;
 
-            _service.BeginExecute(request, AnnotationRetrieveReqest_Callback, _service);
+            service.BeginExecute(request, AnnotationRetrieveReqest_Callback, service);
         }
 
         private void EmailAttachmentRetrieveReqest()
         {
-            IOrganizationService _service = SilverlightUtility.GetSoapService();
+            IOrganizationService service = SilverlightUtility.GetSoapService();
 
             OrganizationRequest request = new OrganizationRequest { RequestName = "RetrieveMultiple" };
 
@@ -396,7 +396,7 @@ namespace OBDEZA.CRM.Summary
 
             request["Query"] = attachmentQuery;
 
-            _service.BeginExecute(request, AnnotationRetrieveReqest_Callback, _service);
+            service.BeginExecute(request, AnnotationRetrieveReqest_Callback, service);
         }
 
         private void AnnotationRetrieveReqest_Callback(IAsyncResult result)
