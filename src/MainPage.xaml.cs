@@ -78,12 +78,12 @@ namespace OBDEZA.CRM.Summary
         public static DateTime BestDate(Entity activity)
         {
             if (activity.Attributes.ContainsKey("actualend"))
-                return (DateTime)activity.GetAttributeValue<DateTime>("actualend");
+                return activity.GetAttributeValue<DateTime>("actualend");
 
             if (activity.Attributes.ContainsKey("scheduledend"))
-                return (DateTime)activity.GetAttributeValue<DateTime>("scheduledend");
+                return activity.GetAttributeValue<DateTime>("scheduledend");
 
-            return (DateTime)activity.GetAttributeValue<DateTime>("createdon");
+            return activity.GetAttributeValue<DateTime>("createdon");
         }
 
         ObservableCollection<EntityMetadata> entitiesMetadata;
@@ -241,9 +241,7 @@ namespace OBDEZA.CRM.Summary
 
                     imageButton.Click += new RoutedEventHandler(buttonNewActivity_Click);
 
-                    Style style = Application.Current.Resources["ImageButton"] as Style;
-
-                    imageButton.Style = style;
+                    imageButton.Style = Application.Current.Resources["ImageButton"] as Style;
 
                     PanelButtons.Children.Add(imageButton);
 
@@ -355,7 +353,7 @@ namespace OBDEZA.CRM.Summary
         {
             EntityMetadata selectedEntity = (sender as HyperlinkButton).Tag as EntityMetadata;
 
-            string url = SilverlightUtility.GetServerBaseUrl().ToString().TrimEnd(new char[] { }).TrimEnd(new char[] { '/' });
+            string url = SilverlightUtility.GetServerBaseUrl().TrimEnd(new char[] { }).TrimEnd(new char[] { '/' });
 
             if (initParams["typename"].ToLower() == "account" || initParams["typename"].ToLower() == "contact")
             {
