@@ -28,7 +28,7 @@ public class CrmStandIn : IDisposable
     }
 }
 
-// Each job of the Activity Summary, run as the plug-in stand-in runs it, against the CRM stand-in with this data.
+// What the Activity Summary does, run as the plug-in stand-in runs it, against the CRM stand-in with this data.
 public class ActivitySummaryTests : IClassFixture<CrmStandIn>
 {
     const string Account = "a0000000-0000-0000-0000-000000000001", Opportunity = "b0000000-0000-0000-0000-000000000001";
